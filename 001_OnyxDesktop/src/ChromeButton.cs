@@ -9,6 +9,9 @@ internal sealed class ChromeButton : Button
     private bool hovering, pressed;
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public bool Destructive { get; set; }
+    /// <summary>A primary button rests in the accent colours instead of BackColor and ForeColor.</summary>
+    [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+    public bool Primary { get; set; }
 
     protected override void OnMouseEnter(EventArgs e)
     { hovering = true; Invalidate(); base.OnMouseEnter(e); }
@@ -32,14 +35,16 @@ internal sealed class ChromeButton : Button
     {
         // Hovering tints the button 10% toward the text colour, or 20% while pressed. A
         // destructive button turns a fixed red instead.
+        var rest = Primary ? Color.FromArgb(16, 185, 129) : BackColor;
+        var text = Primary ? Color.FromArgb(7, 16, 12) : ForeColor;
         var background = hovering && Enabled
             ? Destructive
                 ? Color.FromArgb(190, 40, 55)
-                : Mix(BackColor, ForeColor, pressed ? .2 : .1)
-            : BackColor;
+                : Mix(rest, text, pressed ? .2 : .1)
+            : rest;
         var foreground = !Enabled
-            ? Mix(BackColor, ForeColor, .48)
-            : hovering && Destructive ? Color.White : ForeColor;
+            ? Mix(rest, text, .48)
+            : hovering && Destructive ? Color.White : text;
         e.Graphics.Clear(background);
         TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, foreground, background,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);

@@ -11,7 +11,8 @@ internal static class DesktopPolicy
     /// 4096 characters.
     /// </summary>
     public const string Home = "https://messenger.example/app/";
-    public static readonly string UpdateFeed = "https:" + "/" + "/messenger.example/updates/desktop/";
+    public const string TrustedOrigin = "https://messenger.example";
+    public static readonly string UpdateFeed = Environment.GetEnvironmentVariable("ONYX_UPDATE_FEED") ?? "https:" + "/" + "/messenger.example/updates/desktop/";
 
     /// <summary>Accepts only exact ONYX HTTPS endpoints.</summary>
     public static bool IsOnyx(string? address)

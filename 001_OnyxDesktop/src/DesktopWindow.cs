@@ -63,8 +63,8 @@ sealed class DesktopWindow : WindowChrome
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Onyx.Desktop.onyx.ico");
         if (stream != null) { Icon = new Icon(stream); tray.Icon = Icon; logo.Image = Icon.ToBitmap(); }
         tray.Icon ??= SystemIcons.Application; tray.Text = "ONYX 0.1";
-        retry.Text = L.T("Try again");
-        openBrowser.Text = L.T("Open in browser");
+        retry.Text = Localizer.Translate("Try again");
+        openBrowser.Text = Localizer.Translate("Open in browser");
         foreach (var button in new[] { retry, openBrowser })
         {
             button.BackColor = Color.FromArgb(30, 41, 47); button.ForeColor = ForeColor; button.Padding = new(18, 9, 18, 9);
@@ -73,7 +73,7 @@ sealed class DesktopWindow : WindowChrome
         retry.BackColor = Color.FromArgb(16, 185, 129); retry.ForeColor = Color.FromArgb(7, 16, 12); retry.Font = new(Font, FontStyle.Bold);
         status.ForeColor = Color.FromArgb(153, 172, 181); status.Font = new(Font, FontStyle.Regular);
         retry.Click += async (_, _) => await ReloadView();
-        openBrowser.Click += (_, _) => External("https://service.example/app/");
+        openBrowser.Click += (_, _) => External(DesktopPolicy.Home);
         fallback.Controls.AddRange([logo, status, retry, openBrowser]);
         fallback.Resize += (_, _) => LayoutFallback();
         var content = new Panel { Dock = DockStyle.Fill };
@@ -88,11 +88,11 @@ sealed class DesktopWindow : WindowChrome
         BackRequested += () => NavigateHistory(true);
         ForwardRequested += () => NavigateHistory(false);
         var menu = new ContextMenuStrip();
-        menu.Items.Add(L.T("Open ONYX"), null, (_, _) => RestoreWindow());
-        menu.Items.Add(L.T("Reload"), null, async (_, _) => await ReloadView());
-        menu.Items.Add(L.T("Game activity"), null, (_, _) => OpenActivity());
-        if (DesktopPolicy.UpdateFeed != null) { updateItem = new(L.T("Check for updates")); updateItem.Click += async (_, _) => await CheckUpdates(); menu.Items.Add(updateItem); }
-        menu.Items.Add(new ToolStripSeparator()); menu.Items.Add(L.T("Quit ONYX"), null, (_, _) => Quit());
+        menu.Items.Add(Localizer.Translate("Open ONYX"), null, (_, _) => RestoreWindow());
+        menu.Items.Add(Localizer.Translate("Reload"), null, async (_, _) => await ReloadView());
+        menu.Items.Add(Localizer.Translate("Game activity"), null, (_, _) => OpenActivity());
+        if (DesktopPolicy.UpdateFeed != null) { updateItem = new(Localizer.Translate("Check for updates")); updateItem.Click += async (_, _) => await CheckUpdates(); menu.Items.Add(updateItem); }
+        menu.Items.Add(new ToolStripSeparator()); menu.Items.Add(Localizer.Translate("Quit ONYX"), null, (_, _) => Quit());
         tray.ContextMenuStrip = menu; tray.DoubleClick += (_, _) => RestoreWindow(); tray.BalloonTipClicked += (_, _) => { RestoreWindow(); notification?.ReportClicked(); notification = null; }; tray.BalloonTipClosed += (_, _) => { notification?.ReportClosed(); notification = null; };
         // Self-test runs never show the tray icon or listen on the pipe.
         Shown += async (_, _) => { if (!synthetic) { tray.Visible = true; Listen(); } await Initialize(); };
@@ -130,7 +130,7 @@ sealed class DesktopWindow : WindowChrome
     {
         if (IsDisposed || Disposing) return;
         fallback.Visible = true; fallback.BringToFront();
-        status.Text = message == null ? "" : L.T(message);
+        status.Text = message == null ? "" : Localizer.Translate(message);
         retry.Visible = openBrowser.Visible = message != null;
         LayoutFallback();
     }
@@ -369,7 +369,7 @@ sealed class DesktopWindow : WindowChrome
                 }
                 if(!hidden||syntheticStyles<2)throw new InvalidOperationException("production CSS recovery/layout");
                 if(Environment.GetEnvironmentVariable("ONYX_SHELL_CHECK_OUTPUT") is string exact)
-                    await using(var stream=File.Create(Path.ChangeExtension(exact,".webview.png")))
+                    using(var stream=File.Create(Path.ChangeExtension(exact,".webview.png")))
                         await browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,stream);
             }
             // Two controlled synthetic documents confirm that bounded navigation
@@ -447,7 +447,7 @@ sealed class DesktopWindow : WindowChrome
         retryDelay?.Cancel(); retryDelay=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);var token=retryDelay.Token;
         // Retrying happens only if no other navigation has become current. An off-service current
         // source falls back to the app start address.
-        try{await Task.Delay(delay,token); if(!token.IsCancellationRequested&&initialized&&id==navigation.Current){string current=browser.CoreWebView2.Source;Navigate(DesktopPolicy.IsOnyx(current)?current:"https://service.example/app/");}}
+        try{await Task.Delay(delay,token); if(!token.IsCancellationRequested&&initialized&&id==navigation.Current){string current=browser.CoreWebView2.Source;Navigate(DesktopPolicy.IsOnyx(current)?current:DesktopPolicy.Home);}}
         catch(OperationCanceledException){}catch(Exception ex) when(ex is InvalidOperationException or COMException){restartRequired=true;ShowStatus("Connection interrupted");}
     }
 
@@ -491,13 +491,13 @@ sealed class DesktopWindow : WindowChrome
         var path = Path.Combine(AppContext.BaseDirectory, "Activity", "ONYX-Activity.exe");
         if (!File.Exists(path)) return;
         try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(path)! }); }
-        catch (Win32Exception) { MessageBox.Show(this, L.T("Try again"), "ONYX"); }
+        catch (Win32Exception) { MessageBox.Show(this, Localizer.Translate("Try again"), "ONYX"); }
     }
 
     void Quit()
     {
         RestoreWindow();
-        if (MessageBox.Show(this, L.T("Quit ONYX and end any active call?"), "ONYX", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
+        if (MessageBox.Show(this, Localizer.Translate("Quit ONYX and end any active call?"), "ONYX", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
         quitting = true; Close();
     }
 
@@ -550,14 +550,14 @@ sealed class DesktopWindow : WindowChrome
         {
             var manager = new UpdateManager(DesktopPolicy.UpdateFeed);
             var update = await manager.CheckForUpdatesAsync();
-            if (update == null) { MessageBox.Show(this, L.T("No updates available."), "ONYX"); return; }
-            if (MessageBox.Show(this, L.T("Download desktop update?"), "ONYX", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
+            if (update == null) { MessageBox.Show(this, Localizer.Translate("No updates available."), "ONYX"); return; }
+            if (MessageBox.Show(this, Localizer.Translate("Download desktop update?"), "ONYX", MessageBoxButtons.OKCancel) != DialogResult.OK) return;
             await manager.DownloadUpdatesAsync(update);
             // quitting is set first so the close triggered by the update does not get cancelled
             // into a hide.
-            if (MessageBox.Show(this, L.T("Restart ONYX to install the update and end any active call?"), "ONYX", MessageBoxButtons.OKCancel) == DialogResult.OK) { quitting = true; manager.ApplyUpdatesAndRestart(update); }
+            if (MessageBox.Show(this, Localizer.Translate("Restart ONYX to install the update and end any active call?"), "ONYX", MessageBoxButtons.OKCancel) == DialogResult.OK) { quitting = true; manager.ApplyUpdatesAndRestart(update); }
         }
-        catch (Exception) { MessageBox.Show(this, L.T("Connection interrupted"), "ONYX"); }
+        catch (Exception) { MessageBox.Show(this, Localizer.Translate("Connection interrupted"), "ONYX"); }
         finally { if (!IsDisposed && updateItem != null) updateItem.Enabled = true; }
     }
 }

@@ -37,14 +37,14 @@ internal static class Program
         if (args is ["--shell-test"])
         {
             ApplicationConfiguration.Initialize();
-            Application.Run(new DesktopWindow("https://chat.example/app/", allowRemote: true, profileRoot: null));
+            Application.Run(new DesktopWindow(DesktopPolicy.Home, synthetic: true));
             return;
         }
 
         if (args is ["--production-style-test", var profileRoot])
         {
             ApplicationConfiguration.Initialize();
-            Application.Run(new DesktopWindow("https://chat.example/app/", allowRemote: true, profileRoot: Path.GetFullPath(profileRoot)));
+            Application.Run(new DesktopWindow(DesktopPolicy.Home, synthetic: true, fixtureDirectory: Path.GetFullPath(profileRoot)));
             return;
         }
 
@@ -110,7 +110,7 @@ internal static class Program
             }
 
             ApplicationConfiguration.Initialize();
-            Application.Run(new DesktopWindow(DesktopPolicy.StartAddress(args), allowRemote: false, profileRoot: null));
+            Application.Run(new DesktopWindow(DesktopPolicy.StartAddress(args)));
         }
         finally
         {

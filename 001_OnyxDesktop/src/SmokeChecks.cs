@@ -72,7 +72,7 @@ internal sealed class SmokeChecks : Form
                         {
                             // The screenshot sits beside the result file, same name with a .png
                             // extension.
-                            await using var screenshot = File.Create(Path.ChangeExtension(output, ".png"));
+                            using var screenshot = File.Create(Path.ChangeExtension(output, ".png"));
                             await core.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, screenshot);
                         }
                         Finish(true, "synthetic_document_rendered");
@@ -82,7 +82,7 @@ internal sealed class SmokeChecks : Form
                         Finish(false, "script_or_capture");
                     }
                 };
-                core.Navigate("https://app-host.example/app/");
+                core.Navigate(DesktopPolicy.Home);
             }
             catch (Exception)
             {

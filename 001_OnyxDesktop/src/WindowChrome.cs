@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using nint = System.IntPtr;
 
 namespace Onyx.Desktop;
 
@@ -17,6 +18,7 @@ internal class WindowChrome : Form
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hwnd);
     [DllImport("user32.dll")] private static extern bool ShowWindow(nint hwnd, int command);
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hwnd);
+    [DllImport("user32.dll")] private static extern int GetDpiForWindow(nint hwnd);
     private readonly Panel caption = new() { Dock = DockStyle.Top, Height = 28 };
     private readonly Label context = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
     private readonly FlowLayoutPanel left = new() { Dock = DockStyle.Left, Width = 80, WrapContents = false };
@@ -102,7 +104,7 @@ internal class WindowChrome : Form
         var button = new ChromeButton
         {
             Text = glyph,
-            AccessibleName = L.T(label),
+            AccessibleName = Localizer.Translate(label),
             Width = width,
             Height = 28,
             Margin = Padding.Empty,
@@ -114,7 +116,7 @@ internal class WindowChrome : Form
         };
         button.FlatAppearance.BorderSize = 0;
         button.FlatAppearance.MouseOverBackColor = Color.FromArgb(37, 47, 52);
-        hints.SetToolTip(button, L.T(label));
+        hints.SetToolTip(button, Localizer.Translate(label));
         button.Click += (_, _) => click();
         return button;
     }
@@ -284,9 +286,8 @@ internal class WindowChrome : Form
         }
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    private void OnDpiChanged()
     {
-        base.OnDpiChanged(e);
         // Posted so the monitor bounds are read after the DPI move has finished.
         if (fullScreen && IsHandleCreated)
             BeginInvoke(new Action(() =>
@@ -348,7 +349,7 @@ internal class WindowChrome : Form
             var raw = m.LParam.ToInt64();
             var point = PointToClient(new Point((short)raw, (short)(raw >> 16)));
             // A resize band of 6 pixels at 96 DPI that scales with DPI and is never below 5.
-            var border = Math.Max(5, (int)(6 * DeviceDpi / 96f));
+            var border = Math.Max(5, (int)(6 * GetDpiForWindow(Handle) / 96f));
             var left = point.X < border;
             var right = point.X >= ClientSize.Width - border;
             var top = point.Y < border;
@@ -363,6 +364,8 @@ internal class WindowChrome : Form
             }
         }
         base.WndProc(ref m);
+        // WM_DPICHANGED
+        if (m.Msg == 0x02E0) OnDpiChanged();
         // After a restore command or an activation, checks placement once the message is handled,
         // in case the window came back off screen.
         if ((borderless || activatingNormalWindow && ActivateModeChange) && IsHandleCreated && !repairing && !changingMode)

@@ -22,7 +22,7 @@ internal sealed class ActivityWindow : Form
         // Attribute 20 turns on the dark title bar to match the dark form colors.
         DwmSetWindowAttribute(Handle, 20, ref enabled, 4);
     }
-    const string Endpoint = "https://YOUR_PROJECT_REF.supabase.co/functions/v1/activity/publish";
+    static readonly string Endpoint = Environment.GetEnvironmentVariable("ONYX_ACTIVITY_ENDPOINT") ?? "https://YOUR_PROJECT_REF.supabase.co/functions/v1/activity/publish";
     readonly SecureSettings settings;
     readonly HttpClient client;
     readonly NotifyIcon tray;
@@ -46,8 +46,8 @@ internal sealed class ActivityWindow : Form
         tray = new() { Icon = SystemIcons.Application, Visible = true, Text = "ONYX Activity" };
         status = new() { AutoSize = true, MaximumSize = new(450, 70) };
         fingerprint = new() { AutoSize = true, Font = new("Consolas", 18f, FontStyle.Bold) };
-        connect = new OnyxButton { AutoSize = true, Primary = true }; pause = new OnyxButton { AutoSize = true };
-        add = new OnyxButton { AutoSize = true };
+        connect = new ChromeButton { AutoSize = true, Primary = true }; pause = new ChromeButton { AutoSize = true };
+        add = new ChromeButton { AutoSize = true };
         games = new() { Width = 430, Height = 120, DisplayMember = nameof(Game.Name), BackColor = Color.FromArgb(22, 31, 36), ForeColor = Color.FromArgb(233, 238, 241), BorderStyle = BorderStyle.None };
         timer = new() { Interval = 20000 }; catalog = []; remoteEnabled = true;
         using var iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Onyx.Activity.onyx.png");
@@ -60,7 +60,7 @@ internal sealed class ActivityWindow : Form
             try { using var icon = Icon.FromHandle(handle); Icon = (Icon)icon.Clone(); tray.Icon = Icon; }
             finally { DestroyIcon(handle); }
         }
-        Text = $"ONYX · {L.T("Game activity")}"; ClientSize = new(500, 445); MinimumSize = new(460, 430);
+        Text = $"ONYX · {Localizer.Translate("Game activity")}"; ClientSize = new(500, 445); MinimumSize = new(460, 430);
         StartPosition = FormStartPosition.CenterScreen; BackColor = Color.FromArgb(14, 20, 23);
         ForeColor = Color.FromArgb(233, 238, 241); Font = new("Segoe UI", 10f); AutoScaleMode = AutoScaleMode.Dpi;
         if (CultureInfo.CurrentUICulture.TextInfo.IsRightToLeft) { RightToLeft = RightToLeft.Yes; RightToLeftLayout = true; }
@@ -68,9 +68,9 @@ internal sealed class ActivityWindow : Form
         panel.Controls.Add(new Label { Text = "ONYX", Font = new("Segoe UI", 23f, FontStyle.Bold), AutoSize = true });
         panel.Controls.Add(status); panel.Controls.Add(fingerprint);
         var buttons = new FlowLayoutPanel { AutoSize = true }; buttons.Controls.AddRange([connect, pause, add]);
-        panel.Controls.Add(buttons); panel.Controls.Add(new Label { Text = L.T("Registered games"), AutoSize = true, Margin = new(0, 18, 0, 5) });
+        panel.Controls.Add(buttons); panel.Controls.Add(new Label { Text = Localizer.Translate("Registered games"), AutoSize = true, Margin = new(0, 18, 0, 5) });
         panel.Controls.Add(games);
-        var remove = new OnyxButton { Text = L.T("Remove"), AutoSize = true };
+        var remove = new ChromeButton { Text = Localizer.Translate("Remove"), AutoSize = true };
         remove.Click += (_, _) => { if (games.SelectedItem is Game game) { settings.CustomGames.Remove(game); settings.Save(); RefreshGames(); } };
         panel.Controls.Add(remove); Controls.Add(panel);
         foreach (var button in new[] { connect, pause, add, remove }) { button.FlatStyle = FlatStyle.Flat; button.BackColor = Color.FromArgb(30, 41, 47); button.ForeColor = ForeColor; button.Padding = new(8, 4, 8, 4); button.Margin = new(0, 12, 8, 0); }
@@ -78,13 +78,13 @@ internal sealed class ActivityWindow : Form
         // failure the pairing stays so sharing can still be revoked later.
         connect.Click += async (_, _) => { if (approved) { if (!await Disconnect()) return; settings.Token = null; approved = false; settings.Save(); UpdateText(); } else await Pair(); };
         pause.Click += async (_, _) => { settings.Enabled = !settings.Enabled; settings.Save(); if (!settings.Enabled) await Send(null); UpdateText(); };
-        add.Text = L.T("Add game"); add.Click += (_, _) => AddGame();
+        add.Text = Localizer.Translate("Add game"); add.Click += (_, _) => AddGame();
         var menu = new ContextMenuStrip();
-        menu.Items.Add(L.T("Open ONYX"), null, (_, _) => Open("https://chat-service.example/"));
-        menu.Items.Add(L.T("Game activity"), null, (_, _) => { Show(); WindowState = FormWindowState.Normal; Activate(); });
+        menu.Items.Add(Localizer.Translate("Open ONYX"), null, (_, _) => Open(DesktopPolicy.TrustedOrigin + "/"));
+        menu.Items.Add(Localizer.Translate("Game activity"), null, (_, _) => { Show(); WindowState = FormWindowState.Normal; Activate(); });
         // An empty activity is published before exiting so the status does not remain on the
         // service after the app closes.
-        menu.Items.Add(L.T("Close"), null, async (_, _) => { exiting = true; timer.Stop(); await Send(null); tray.Visible = false; Close(); });
+        menu.Items.Add(Localizer.Translate("Close"), null, async (_, _) => { exiting = true; timer.Stop(); await Send(null); tray.Visible = false; Close(); });
         tray.ContextMenuStrip = menu; tray.DoubleClick += (_, _) => { Show(); Activate(); };
         // The window close button only hides to the tray; only the menu's Close or a non-user
         // close reason, such as shutdown, really exits.
@@ -95,8 +95,8 @@ internal sealed class ActivityWindow : Form
     }
     void UpdateText()
     {
-        connect.Text = L.T(approved ? "Disconnect" : "Connect");
-        pause.Text = L.T(settings.Enabled ? "Pause" : "Resume"); pause.Enabled = settings.Token is not null;
+        connect.Text = Localizer.Translate(approved ? "Disconnect" : "Connect");
+        pause.Text = Localizer.Translate(settings.Enabled ? "Pause" : "Resume"); pause.Enabled = settings.Token is not null;
     }
     void RefreshGames() { games.DataSource = null; games.DataSource = settings.CustomGames.ToList(); }
     static void Open(string url) { try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { } }
@@ -111,8 +111,8 @@ internal sealed class ActivityWindow : Form
         // The code shows the first eight hex characters of the hash, for example "3fa9c2b1..."
         // shows as "3FA9-C2B1", for the user to compare with the site.
         fingerprint.Text = hash[..4].ToUpperInvariant() + "-" + hash.Substring(4, 4).ToUpperInvariant();
-        status.Text = L.T("Confirm this code in ONYX.");
-        Open("https://chat-service.example/#activity_pair=" + hash);
+        status.Text = Localizer.Translate("Confirm this code in ONYX.");
+        Open(DesktopPolicy.TrustedOrigin + "/#activity_pair=" + hash);
         // Polls every 5 seconds while waiting for confirmation, then Send restores 20 seconds once
         // a publish succeeds.
         timer.Interval = 5000; UpdateText(); await Tick();
@@ -166,7 +166,7 @@ internal sealed class ActivityWindow : Form
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && pendingUntil < DateTime.UtcNow)
             { settings.Token = null; settings.Save(); approved = false; }
         }
-        catch { status.Text = L.T("Connection interrupted"); }
+        catch { status.Text = Localizer.Translate("Connection interrupted"); }
         return false;
     }
     async Task<bool> Disconnect()
@@ -182,7 +182,7 @@ internal sealed class ActivityWindow : Form
             if (response.IsSuccessStatusCode || response.StatusCode == System.Net.HttpStatusCode.Unauthorized) return true; // Local disconnect remains safe if an invalid credential was revoked.
         }
         catch { }
-        status.Text = L.T("Connection interrupted"); return false;
+        status.Text = Localizer.Translate("Connection interrupted"); return false;
     }
     async Task Tick()
     {
@@ -191,13 +191,13 @@ internal sealed class ActivityWindow : Form
         if (busy) return; busy = true;
         try
         {
-            if (settings.Token is null) status.Text = L.T("Connect");
+            if (settings.Token is null) status.Text = Localizer.Translate("Connect");
             else if (!approved)
             {
-                if (await Send(null)) status.Text = L.T("Connected");
-                else if (pendingUntil > DateTime.UtcNow) status.Text = L.T("Confirm this code in ONYX.");
+                if (await Send(null)) status.Text = Localizer.Translate("Connected");
+                else if (pendingUntil > DateTime.UtcNow) status.Text = Localizer.Translate("Confirm this code in ONYX.");
             }
-            else if (!settings.Enabled || !remoteEnabled) { await Send(null); status.Text = L.T("Activity paused"); }
+            else if (!settings.Enabled || !remoteEnabled) { await Send(null); status.Text = Localizer.Translate("Activity paused"); }
             else
             {
                 // The installed-games catalog is rebuilt at most every two minutes; catalogAt
@@ -209,14 +209,14 @@ internal sealed class ActivityWindow : Form
                         .Concat(catalog), WindowsGames.Foreground, current?.Pid));
                 current = detected;
                 var accepted = await Send(detected);
-                status.Text = !accepted ? L.T("Connection interrupted") : !remoteEnabled ? L.T("Activity paused") : detected?.Game.Name ?? L.T("No game detected");
-                var text = ("ONYX · " + (detected?.Game.Name ?? L.T("Game activity")));
+                status.Text = !accepted ? Localizer.Translate("Connection interrupted") : !remoteEnabled ? Localizer.Translate("Activity paused") : detected?.Game.Name ?? Localizer.Translate("No game detected");
+                var text = ("ONYX · " + (detected?.Game.Name ?? Localizer.Translate("Game activity")));
                 // NotifyIcon.Text is limited to 63 characters, and longer text throws, so long
                 // game names are cut.
                 tray.Text = text[..Math.Min(63, text.Length)];
             }
         }
-        catch { status.Text = L.T("Try again"); }
+        catch { status.Text = Localizer.Translate("Try again"); }
         finally { busy = false; UpdateText(); }
     }
     void AddGame()
@@ -226,10 +226,10 @@ internal sealed class ActivityWindow : Form
         var value = FileVersionInfo.GetVersionInfo(dialog.FileName).FileDescription ?? Path.GetFileNameWithoutExtension(dialog.FileName);
         // The name is cut to 128 characters to match the text box MaxLength.
         if (value.Length > 128) value = value[..128];
-        using var prompt = new Form { Text = L.T("Add game"), ClientSize = new(390, 145), StartPosition = FormStartPosition.CenterParent, BackColor = BackColor, ForeColor = ForeColor, Font = Font, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false };
-        var label = new Label { Text = L.T("Name"), AutoSize = true, Location = new(16, 16) };
+        using var prompt = new Form { Text = Localizer.Translate("Add game"), ClientSize = new(390, 145), StartPosition = FormStartPosition.CenterParent, BackColor = BackColor, ForeColor = ForeColor, Font = Font, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false };
+        var label = new Label { Text = Localizer.Translate("Name"), AutoSize = true, Location = new(16, 16) };
         var input = new TextBox { Text = value, MaxLength = 128, Location = new(16, 42), Width = 358, BackColor = Color.FromArgb(30, 41, 47), ForeColor = ForeColor };
-        var ok = new Button { Text = L.T("Save"), DialogResult = DialogResult.OK, Location = new(294, 95), Size = new(80, 32) };
+        var ok = new Button { Text = Localizer.Translate("Save"), DialogResult = DialogResult.OK, Location = new(294, 95), Size = new(80, 32) };
         prompt.Controls.AddRange([label, input, ok]); prompt.AcceptButton = ok;
         if (prompt.ShowDialog(this) != DialogResult.OK || string.IsNullOrWhiteSpace(input.Text)) return;
         value = input.Text.Trim();

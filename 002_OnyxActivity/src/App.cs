@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using nint = System.IntPtr;
 using System.Text.Json;
 
 namespace Onyx.Activity;
