@@ -7,6 +7,7 @@
 #include <X11/Xatom.h>
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
+#include <X11/extensions/Xcomposite.h>
 #include <dlfcn.h>
 #include <errno.h>
 #include <fcntl.h>
@@ -154,13 +155,6 @@ BOOL CryptUnprotectData(DATA_BLOB *in, WCHAR **description, void *entropy, void 
     return seal(in, out, 0);
 }
 
-/* ---- dwmapi ---- */
-
-int DwmSetWindowAttribute(intptr_t hwnd, uint32_t attribute, const void *value, uint32_t size)
-{
-    (void)hwnd; (void)attribute; (void)value; (void)size;
-    return 0;
-}
 
 /* ---- user32 ---- */
 
@@ -279,6 +273,25 @@ int32_t GetWindowLongW(intptr_t hwnd, int index)
     return style;
 }
 
+/* ---- dwmapi ---- */
+
+/*
+ * As the desktop window manager composes every window, the window is redirected to off-screen
+ * storage (X Composite, drawn to the screen as before), so PrintWindow can read it anywhere.
+ */
+int DwmSetWindowAttribute(intptr_t hwnd, uint32_t attribute, const void *value, uint32_t size)
+{
+    int event, error;
+    (void)attribute; (void)value; (void)size;
+    pthread_mutex_lock(&lock);
+    if (hwnd && x() && XCompositeQueryExtension(display, &event, &error)) {
+        XCompositeRedirectWindow(display, top_level((Window)hwnd), CompositeRedirectAutomatic);
+        XFlush(display);
+    }
+    pthread_mutex_unlock(&lock);
+    return 0;
+}
+
 /* The HDC is libgdiplus' GpGraphics, busy until GdipReleaseDC: it is released, drawn on and taken again. */
 BOOL PrintWindow(intptr_t hwnd, void *hdc, uint32_t flags)
 {
@@ -298,17 +311,41 @@ BOOL PrintWindow(intptr_t hwnd, void *hdc, uint32_t flags)
     dispose GdipDisposeImage = (dispose)dlsym(gdiplus, "GdipDisposeImage");
     pthread_mutex_lock(&lock);
     XImage *image = NULL;
+    int left = 0, top_offset = 0;
     if (hwnd && x() && GdipReleaseDC && GdipGetDC && GdipCreateBitmapFromScan0 && GdipDrawImageI && GdipDisposeImage) {
-        XWindowAttributes attributes;
+        XWindowAttributes attributes = {0};
         if (XGetWindowAttributes(display, (Window)hwnd, &attributes) && attributes.map_state == IsViewable)
             image = XGetImage(display, (Window)hwnd, 0, 0, (unsigned)attributes.width, (unsigned)attributes.height, AllPlanes, ZPixmap);
+        if (!image && attributes.map_state == IsViewable) {
+            /* Off screen: the pixels come from the composited storage of the top-level window. */
+            Window top = top_level((Window)hwnd), child;
+            int dx = 0, dy = 0;
+            XTranslateCoordinates(display, (Window)hwnd, top, 0, 0, &dx, &dy, &child);
+            XWindowAttributes outer;
+            Pixmap pixmap = XCompositeNameWindowPixmap(display, top);
+            XSync(display, False);
+            if (pixmap && XGetWindowAttributes(display, top, &outer)) {
+                /* Only the part of the window inside the top-level's storage. */
+                int sx = dx > 0 ? dx : 0, sy = dy > 0 ? dy : 0;
+                int ex = dx + attributes.width < outer.width ? dx + attributes.width : outer.width;
+                int ey = dy + attributes.height < outer.height ? dy + attributes.height : outer.height;
+                if (ex > sx && ey > sy)
+                    image = XGetImage(display, pixmap, sx, sy, (unsigned)(ex - sx), (unsigned)(ey - sy), AllPlanes, ZPixmap);
+                left = sx - dx;
+                top_offset = sy - dy;
+                XFreePixmap(display, pixmap);
+            }
+        }
     }
     pthread_mutex_unlock(&lock);
     if (image && image->bits_per_pixel == 32) {
-        /* PixelFormat32bppRGB */
+        /* X leaves the fourth byte unset: the pixels are made opaque PixelFormat32bppARGB. */
+        for (int row = 0; row < image->height; row++)
+            for (int column = 0; column < image->width; column++)
+                ((uint32_t *)(image->data + row * image->bytes_per_line))[column] |= 0xFF000000u;
         if (GdipReleaseDC(hdc, hdc) == 0) {
-            drawn = GdipCreateBitmapFromScan0(image->width, image->height, image->bytes_per_line, 0x00022009, image->data, &bitmap) == 0
-                && GdipDrawImageI(hdc, bitmap, 0, 0) == 0;
+            drawn = GdipCreateBitmapFromScan0(image->width, image->height, image->bytes_per_line, 0x0026200A, image->data, &bitmap) == 0
+                && GdipDrawImageI(hdc, bitmap, left, top_offset) == 0;
             if (bitmap) GdipDisposeImage(bitmap);
             GdipGetDC(hdc, &again);
         }
@@ -376,7 +413,10 @@ BOOL AllowSetForegroundWindow(uint32_t pid) { (void)pid; return 1; }
 
 BOOL ReleaseCapture(void) { return 1; }
 
-/* WinForms has already set the bounds; the top-level window only follows when it differs. */
+/*
+ * WinForms has already set the bounds; the top-level window only follows when it differs. Mono
+ * keeps its X window inside the bounds by the frame it reckons, the offset of the client window.
+ */
 BOOL SetWindowPos(intptr_t hwnd, intptr_t after, int left, int top, int width, int height, uint32_t flags)
 {
     (void)after; (void)flags;
@@ -384,8 +424,11 @@ BOOL SetWindowPos(intptr_t hwnd, intptr_t after, int left, int top, int width, i
     if (hwnd && x() && width > 0 && height > 0) {
         Window window = top_level((Window)hwnd), child;
         XWindowAttributes attributes;
-        int rx, ry;
-        if (XGetWindowAttributes(display, window, &attributes)
+        int rx, ry, fx = 0, fy = 0;
+        XTranslateCoordinates(display, (Window)hwnd, window, 0, 0, &fx, &fy, &child);
+        width += 2 * fx;
+        height += 2 * fy;
+        if (width > 0 && height > 0 && XGetWindowAttributes(display, window, &attributes)
             && XTranslateCoordinates(display, window, DefaultRootWindow(display), 0, 0, &rx, &ry, &child)
             && (rx != left || ry != top || attributes.width != width || attributes.height != height)) {
             XMoveResizeWindow(display, window, left, top, (unsigned)width, (unsigned)height);
