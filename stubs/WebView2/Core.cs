@@ -61,9 +61,12 @@ public sealed class CoreWebView2Environment
         return new(browser);
     }
 
-    /// <summary>Splits a command line into words; double quotes group spaces into one word.</summary>
+    /// <summary>
+    /// Splits a command line into words; double quotes group spaces into one word and stay, as
+    /// the browser's command line is joined from the words unquoted.
+    /// </summary>
     internal static IEnumerable<string> Words(string line)
-        => Regex.Matches(line, "(?:\"[^\"]*\"|[^\\s\"])+").Cast<Match>().Select(m => m.Value.Replace("\"", ""));
+        => Regex.Matches(line, "(?:\"[^\"]*\"|[^\\s\"])+").Cast<Match>().Select(m => m.Value);
 
     public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
         => new(content, statusCode, reasonPhrase, headers);
@@ -272,7 +275,7 @@ public sealed class CoreWebView2
         page.Response += (_, e) => { if (core.documents.TryGetValue(e.Response.Request.Id, out var id)) { core.loadingNavigation = id; core.loadingStatus = (int)e.Response.Status; } };
         page.RequestFailed += (_, e) => core.Failed(e.Request);
         page.Load += (_, _) => core.Loaded();
-        page.FrameNavigated += (_, e) => { if (e.Frame == page.MainFrame) _ = core.Navigated(e.Frame.Url); };
+        page.FrameNavigated += (_, e) => { if (e.Frame == page.MainFrame) { var url = e.Frame.Url; core.OnUi(() => core.Source = url); _ = core.Navigated(); } };
         page.Error += (_, _) => core.OnUi(() => core.ProcessFailed?.Invoke(core, new(CoreWebView2ProcessFailedKind.RenderProcessExited)));
         environment.Browser.Disconnected += (_, _) => { if (!core.closing) core.OnUi(() => core.ProcessFailed?.Invoke(core, new(CoreWebView2ProcessFailedKind.BrowserProcessExited))); };
         await page.SetRequestInterceptionAsync(true);
@@ -400,7 +403,7 @@ public sealed class CoreWebView2
         OnUi(() => NavigationCompleted?.Invoke(this, new(id, status < 400, status, status < 400 ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.ErrorHttpInvalidServerResponse)));
     }
 
-    private async Task Navigated(string url)
+    private async Task Navigated()
     {
         try
         {
@@ -409,7 +412,6 @@ public sealed class CoreWebView2
             var count = history.GetProperty("entries").GetArrayLength();
             await OnUi(() =>
             {
-                Source = url;
                 CanGoBack = index > 0;
                 CanGoForward = index < count - 1;
                 HistoryChanged?.Invoke(this, EventArgs.Empty);

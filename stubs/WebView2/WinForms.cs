@@ -13,7 +13,8 @@ public class WebView2 : Control
 {
     private Bitmap? frame;
 
-    public WebView2() => SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
+    // Mono's double buffering leaves the frame unseen, so the control paints directly.
+    public WebView2() => SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
 
     public Color DefaultBackgroundColor { get; set; } = Color.White;
     public CoreWebView2 CoreWebView2 { get; private set; } = null!;
