@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Onyx.Tests;
 
+[Collection("settings")]
 public class WindowsApiTests
 {
     [Fact]

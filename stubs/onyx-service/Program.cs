@@ -71,7 +71,7 @@ functions.MapPost("/sharing", (HashRequest request) =>
 functions.MapGet("/current", () => tokens.Where(t => t.Value.Confirmed && !t.Value.Revoked && t.Value.Current is not null)
     .Select(t => new { hash = t.Key, enabled = t.Value.Enabled, name = t.Value.Current!.Name, key = t.Value.Current.Key, started_at = t.Value.Current.StartedAt, artwork_hash = t.Value.Current.ArtworkHash }));
 
-Console.WriteLine($"ONYX service stand-in: web app https://127.0.0.1:{httpsPort}/app/, functions http://127.0.0.1:{httpPort}/functions/v1/activity/");
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"ONYX service stand-in: web app https://127.0.0.1:{httpsPort}/app/, functions http://127.0.0.1:{httpPort}/functions/v1/activity/"));
 app.Run();
 
 // A publish or disconnect is allowed only for a confirmed token that has not been revoked.

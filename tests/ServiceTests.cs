@@ -1,0 +1,114 @@
+extern alias Activity;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO.Pipes;
+using System.Text.Json;
+using Activity::Onyx.Activity;
+using Xunit;
+
+namespace Onyx.Tests;
+
+[Collection("settings")]
+public class ServiceTests
+{
+    private static string[] Served(Service service) => service.Get("served").EnumerateArray().Select(p => p.GetString()!).ToArray();
+
+    private static string X(params string[] args)
+    {
+        using var tool = Process.Start(new ProcessStartInfo("xdotool", string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = tool.StandardOutput.ReadToEnd();
+        tool.WaitForExit();
+        return output.Trim();
+    }
+
+    private static void End(Process program, string data)
+    {
+        program.Kill();
+        program.Dispose();
+        // The browser the WebView2 stand-in started keeps its profile under the data folder.
+        Process.Start("pkill", "-f \"" + data + "\"")!.WaitForExit();
+    }
+
+    [Fact]
+    public void DesktopShowsTheAppWithItsCaptionAndLoadsDeepAndForwardedLinks()
+    {
+        using var service = new Service();
+        var data = Programs.TempFolder();
+        var desktop = Programs.Start(Programs.Desktop, service.DesktopEnvironment(data), "https://messenger.example/invite/x");
+        try
+        {
+            Service.WaitFor(() => Served(service).Contains("/invite/x"), 90, "deep link loaded");
+            var window = X("search", "--sync", "--name", "\"^ONYX 0.1$\"").Split('\n')[0];
+            var geometry = X("getwindowgeometry", "--shell", window).Split('\n').Select(l => l.Split('=')).ToDictionary(p => p[0], p => int.Parse(p[1]));
+            // The caption takes the background of the page's onyx:chrome message.
+            Service.WaitFor(() =>
+            {
+                using var pixel = new Bitmap(1, 1);
+                using (var graphics = Graphics.FromImage(pixel)) graphics.CopyFromScreen(geometry["X"] + geometry["WIDTH"] / 2, geometry["Y"] + 12, 0, 0, new Size(1, 1));
+                return pixel.GetPixel(0, 0).ToArgb() == Color.FromArgb(0x1d, 0x2b, 0x53).ToArgb();
+            }, 30, "caption colours");
+
+            // A second launch sends its address over the pipe as one line.
+            using (var pipe = new NamedPipeClientStream(".", "ONYX.Desktop.v1", PipeDirection.Out, (PipeOptions)0x20000000))
+            {
+                pipe.Connect(5000);
+                using var writer = new StreamWriter(pipe);
+                writer.WriteLine("https://messenger.example/invite/pipe");
+            }
+            Service.WaitFor(() => Served(service).Contains("/invite/pipe"), 30, "forwarded link loaded");
+        }
+        finally { End(desktop, data); }
+    }
+
+    [Fact]
+    public void ActivityPairsPublishesPausesAndDisconnects()
+    {
+        using var service = new Service();
+        var data = Programs.TempFolder();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        var executable = Path.Combine(data, "stand-in-quest");
+        File.Copy("/bin/sleep", executable);
+        Process.Start("chmod", "+x \"" + executable + "\"")!.WaitForExit();
+        var game = Detection.Custom(executable, "Stand-in Quest");
+        new SecureSettings { CustomGames = [game] }.Save();
+        var opened = Path.Combine(data, "opened.txt");
+        var browser = Path.Combine(data, "browser.sh");
+        File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" > \"" + opened + "\"\n");
+        Process.Start("chmod", "+x \"" + browser + "\"")!.WaitForExit();
+        using var running = Process.Start(executable, "300")!;
+        var activity = Programs.Start(Programs.Activity, new Dictionary<string, string>
+        {
+            ["XDG_DATA_HOME"] = data, ["XDG_DATA_DIRS"] = data, ["BROWSER"] = browser,
+            ["ONYX_ACTIVITY_ENDPOINT"] = service.Functions + "publish"
+        });
+        try
+        {
+            var window = X("search", "--sync", "--name", "\"Game activity\"").Split('\n')[0];
+            Thread.Sleep(1500);
+            void Click(int x, int y) => X("mousemove", "--window", window, x.ToString(), y.ToString(), "click", "1");
+            JsonElement? Current(string hash) => service.Get("functions/v1/activity/current").EnumerateArray().Cast<JsonElement?>().FirstOrDefault(a => a!.Value.GetProperty("hash").GetString() == hash);
+
+            Click(70, 143);
+            Service.WaitFor(() => File.Exists(opened) && File.ReadAllText(opened).Contains("#activity_pair="), 30, "pairing page opened");
+            var hash = File.ReadAllText(opened).Trim().Split('=').Last();
+            Assert.StartsWith("https://messenger.example/#activity_pair=", File.ReadAllText(opened));
+            Assert.Equal(System.Net.HttpStatusCode.OK, service.Post("confirm", new { hash }));
+
+            Service.WaitFor(() => Current(hash)?.GetProperty("name").GetString() == "Stand-in Quest", 60, "game published");
+            var published = Current(hash)!.Value;
+            Assert.Equal(game.Key, published.GetProperty("key").GetString());
+            Assert.Equal(JsonValueKind.String, published.GetProperty("artwork_hash").ValueKind);
+            Assert.Equal(JsonValueKind.String, published.GetProperty("started_at").ValueKind);
+
+            Click(160, 143);
+            Service.WaitFor(() => Current(hash)?.GetProperty("name").ValueKind == JsonValueKind.Null, 15, "paused");
+            var token = SecureSettings.Load().Token!;
+
+            Click(70, 143);
+            Service.WaitFor(() => Current(hash) is null, 15, "disconnected");
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, service.Post("publish", new { }, token));
+            Service.WaitFor(() => SecureSettings.Load().Token is null, 15, "token dropped");
+        }
+        finally { running.Kill(); End(activity, data); }
+    }
+}
