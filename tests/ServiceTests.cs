@@ -71,14 +71,10 @@ public class ServiceTests
         Process.Start("chmod", "+x \"" + executable + "\"")!.WaitForExit();
         var game = Detection.Custom(executable, "Stand-in Quest");
         new SecureSettings { CustomGames = [game] }.Save();
-        var opened = Path.Combine(data, "opened.txt");
-        var browser = Path.Combine(data, "browser.sh");
-        File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" > \"" + opened + "\"\n");
-        Process.Start("chmod", "+x \"" + browser + "\"")!.WaitForExit();
         using var running = Process.Start(executable, "300")!;
         var activity = Programs.Start(Programs.Activity, new Dictionary<string, string>
         {
-            ["XDG_DATA_HOME"] = data, ["XDG_DATA_DIRS"] = data, ["BROWSER"] = browser,
+            ["XDG_DATA_HOME"] = data,
             ["ONYX_ACTIVITY_ENDPOINT"] = service.Functions + "publish"
         });
         try
@@ -88,10 +84,11 @@ public class ServiceTests
             void Click(int x, int y) => X("mousemove", "--window", window, x.ToString(), y.ToString(), "click", "1");
             JsonElement? Current(string hash) => service.Get("functions/v1/activity/current").EnumerateArray().Cast<JsonElement?>().FirstOrDefault(a => a!.Value.GetProperty("hash").GetString() == hash);
 
+            // Mono 6.8 cannot hand an address to the system browser (Process.Start with
+            // UseShellExecute fails), so the code is confirmed from the web app's pending list.
             Click(70, 143);
-            Service.WaitFor(() => File.Exists(opened) && File.ReadAllText(opened).Contains("#activity_pair="), 30, "pairing page opened");
-            var hash = File.ReadAllText(opened).Trim().Split('=').Last();
-            Assert.StartsWith("https://messenger.example/#activity_pair=", File.ReadAllText(opened));
+            Service.WaitFor(() => service.Get("functions/v1/activity/pending").GetArrayLength() == 1, 30, "pairing pending");
+            var hash = service.Get("functions/v1/activity/pending")[0].GetString()!;
             Assert.Equal(System.Net.HttpStatusCode.OK, service.Post("confirm", new { hash }));
 
             Service.WaitFor(() => Current(hash)?.GetProperty("name").GetString() == "Stand-in Quest", 60, "game published");

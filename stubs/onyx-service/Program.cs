@@ -22,6 +22,8 @@ var app = builder.Build();
 var page = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "app.html"));
 var tokens = new ConcurrentDictionary<string, Pairing>();
 var served = new ConcurrentQueue<string>();
+// Hashes of tokens that asked to publish before they were confirmed: the pairings to confirm.
+var pending = new ConcurrentDictionary<string, DateTime>();
 
 IResult Page(HttpContext context)
 {
@@ -68,6 +70,7 @@ functions.MapPost("/sharing", (HashRequest request) =>
     lock (pairing) pairing.Enabled = request.Enabled ?? pairing.Enabled;
     return Results.Json(new { enabled = pairing.Enabled });
 });
+functions.MapGet("/pending", () => pending.Where(p => p.Value > DateTime.UtcNow.AddMinutes(-5) && !(tokens.TryGetValue(p.Key, out var t) && t.Confirmed)).Select(p => p.Key));
 functions.MapGet("/current", () => tokens.Where(t => t.Value.Confirmed && !t.Value.Revoked && t.Value.Current is not null)
     .Select(t => new { hash = t.Key, enabled = t.Value.Enabled, name = t.Value.Current!.Name, key = t.Value.Current.Key, started_at = t.Value.Current.StartedAt, artwork_hash = t.Value.Current.ArtworkHash }));
 
@@ -79,7 +82,10 @@ Pairing? Authorized(HttpContext context)
 {
     var header = context.Request.Headers.Authorization.ToString();
     if (!header.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
-    return tokens.TryGetValue(Hash(header["Bearer ".Length..]), out var pairing) && pairing.Confirmed && !pairing.Revoked ? pairing : null;
+    var hash = Hash(header["Bearer ".Length..]);
+    if (tokens.TryGetValue(hash, out var pairing) && pairing.Confirmed) return pairing.Revoked ? null : pairing;
+    pending[hash] = DateTime.UtcNow;
+    return null;
 }
 
 static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
