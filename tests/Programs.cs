@@ -45,6 +45,16 @@ internal static class Programs
         return process.ExitCode;
     }
 
+    /// <summary>The data folder of ONYX Activity's settings here; SecureSettings reads it once per process.</summary>
+    public static readonly string Settings = SettingsFolder();
+
+    private static string SettingsFolder()
+    {
+        var folder = TempFolder();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        return folder;
+    }
+
     public static string TempFolder()
     {
         var folder = Path.Combine(Path.GetTempPath(), "onyx-test-" + Guid.NewGuid().ToString("N"));

@@ -64,9 +64,8 @@ public class ServiceTests
     public void ActivityPairsPublishesPausesAndDisconnects()
     {
         using var service = new Service();
-        var data = Programs.TempFolder();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        var executable = Path.Combine(data, "stand-in-quest");
+        var data = Programs.Settings;
+        var executable = Path.Combine(Programs.TempFolder(), "stand-in-quest");
         File.Copy("/bin/sleep", executable);
         Process.Start("chmod", "+x \"" + executable + "\"")!.WaitForExit();
         var game = Detection.Custom(executable, "Stand-in Quest");

@@ -11,8 +11,7 @@ public class WindowsApiTests
     [Fact]
     public void SettingsSaveEncryptedAndLoadBackAndADamagedFileLoadsAsDefaults()
     {
-        var data = Programs.TempFolder();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        var data = Programs.Settings;
         var game = Detection.Custom("/games/run.exe", "Run");
         var settings = new SecureSettings { Token = "onyx_activity_secret", Enabled = false, CustomGames = [game] };
         settings.Save();
