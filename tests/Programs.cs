@@ -55,6 +55,15 @@ internal static class Programs
         return folder;
     }
 
+    /// <summary>Runs a command line tool to its end and returns what it printed.</summary>
+    public static string Tool(string name, params string[] args)
+    {
+        using var tool = Process.Start(new ProcessStartInfo(name, string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = tool.StandardOutput.ReadToEnd();
+        tool.WaitForExit();
+        return output.Trim();
+    }
+
     public static string TempFolder()
     {
         var folder = Path.Combine(Path.GetTempPath(), "onyx-test-" + Guid.NewGuid().ToString("N"));

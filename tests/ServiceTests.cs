@@ -13,13 +13,7 @@ public class ServiceTests
 {
     private static string[] Served(Service service) => service.Get("served").EnumerateArray().Select(p => p.GetString()!).ToArray();
 
-    private static string X(params string[] args)
-    {
-        using var tool = Process.Start(new ProcessStartInfo("xdotool", string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true })!;
-        var output = tool.StandardOutput.ReadToEnd();
-        tool.WaitForExit();
-        return output.Trim();
-    }
+    private static string X(params string[] args) => Programs.Tool("xdotool", args);
 
     private static void End(Process program, string data)
     {

@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows API (user32, kernel32, dwmapi, crypt32) under Mono on Linux. Mono's
+ * Stand-in for the Windows API (user32, kernel32, dwmapi, crypt32, shell32) under Mono on Linux. Mono's
  * dllmap in each program's App.config sends those DllImports here. Each function answers from
  * Linux and X11 where they hold the same fact, and plainly where they have none.
  */
@@ -155,6 +155,10 @@ BOOL CryptUnprotectData(DATA_BLOB *in, WCHAR **description, void *entropy, void 
     return seal(in, out, 0);
 }
 
+
+/* ---- shell32 (Velopack's start on an installed copy) ---- */
+
+int SetCurrentProcessExplicitAppUserModelID(const WCHAR *id) { (void)id; return 0; }
 
 /* ---- user32 ---- */
 
