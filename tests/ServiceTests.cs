@@ -15,6 +15,11 @@ public class ServiceTests
 
     private static string X(params string[] args) => Programs.Tool("xdotool", args);
 
+    private static string DesktopWindow() => X("search", "--sync", "--name", "\"^ONYX 0.1$\"").Split('\n')[0];
+
+    private static Dictionary<string, int> Geometry(string window)
+        => X("getwindowgeometry", "--shell", window).Split('\n').Select(l => l.Split('=')).ToDictionary(p => p[0], p => int.Parse(p[1]));
+
     private static void End(Process program, string data)
     {
         program.Kill();
@@ -32,8 +37,7 @@ public class ServiceTests
         try
         {
             Service.WaitFor(() => Served(service).Contains("/invite/x"), 90, "deep link loaded");
-            var window = X("search", "--sync", "--name", "\"^ONYX 0.1$\"").Split('\n')[0];
-            var geometry = X("getwindowgeometry", "--shell", window).Split('\n').Select(l => l.Split('=')).ToDictionary(p => p[0], p => int.Parse(p[1]));
+            var geometry = Geometry(DesktopWindow());
             // The caption takes the background of the page's onyx:chrome message.
             Service.WaitFor(() =>
             {
@@ -50,6 +54,28 @@ public class ServiceTests
                 writer.WriteLine("https://messenger.example/invite/pipe");
             }
             Service.WaitFor(() => Served(service).Contains("/invite/pipe"), 30, "forwarded link loaded");
+        }
+        finally { End(desktop, data); }
+    }
+
+    [Fact]
+    public void DesktopOpensNewWindowsInPlaceAndFollowsThePagesFullScreen()
+    {
+        using var service = new Service();
+        var data = Programs.TempFolder();
+        var desktop = Programs.Start(Programs.Desktop, service.DesktopEnvironment(data));
+        try
+        {
+            Service.WaitFor(() => Served(service).Contains("/app/"), 90, "app loaded");
+            var window = DesktopWindow();
+            Thread.Sleep(3000);
+            // The page's links and buttons, below the 28 px caption (stubs/onyx-service/app.html).
+            X("mousemove", "--window", window, "100", "300", "click", "1");
+            // The popup's own load (closed once handled), then the same address in the window.
+            Service.WaitFor(() => Served(service).Count(p => p == "/invite/popup") >= 2, 30, "new window opened in place");
+            Thread.Sleep(2000);
+            X("mousemove", "--window", window, "80", "378", "click", "1");
+            Service.WaitFor(() => Geometry(window)["WIDTH"] >= 1900 && Geometry(window)["Y"] <= 0, 30, "full screen");
         }
         finally { End(desktop, data); }
     }
