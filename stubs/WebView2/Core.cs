@@ -39,7 +39,7 @@ public sealed class CoreWebView2Environment
     /// Starts chromium from the given folder, else WEBVIEW2_BROWSER_EXECUTABLE_FOLDER, else
     /// /usr/bin, with the words of WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS, as the runtime does.
     /// </summary>
-    public static async Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null, object? options = null)
+    public static async Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
     {
         var folder = browserExecutableFolder ?? Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER") ?? "/usr/bin";
         var executable = new[] { "chromium", "chrome", "chromium-browser" }.Select(name => Path.Combine(folder, name)).FirstOrDefault(File.Exists)
