@@ -64,6 +64,15 @@ internal static class Programs
         return output.Trim();
     }
 
+    /// <summary>A runnable program of the test's own, a copy of sleep under a game's name.</summary>
+    public static string Game(string name)
+    {
+        var executable = Path.Combine(TempFolder(), name);
+        File.Copy("/bin/sleep", executable);
+        Process.Start("chmod", "+x \"" + executable + "\"")!.WaitForExit();
+        return executable;
+    }
+
     public static string TempFolder()
     {
         var folder = Path.Combine(Path.GetTempPath(), "onyx-test-" + Guid.NewGuid().ToString("N"));

@@ -85,9 +85,7 @@ public class ServiceTests
     {
         using var service = new Service();
         var data = Programs.Settings;
-        var executable = Path.Combine(Programs.TempFolder(), "stand-in-quest");
-        File.Copy("/bin/sleep", executable);
-        Process.Start("chmod", "+x \"" + executable + "\"")!.WaitForExit();
+        var executable = Programs.Game("stand-in-quest");
         var game = Detection.Custom(executable, "Stand-in Quest");
         new SecureSettings { CustomGames = [game] }.Save();
         using var running = Process.Start(executable, "300")!;

@@ -35,9 +35,7 @@ public class WindowsApiTests
     [Fact]
     public void ProcessesListsAStartedProcessWithItsPathAndStartTime()
     {
-        var executable = Path.Combine(Programs.TempFolder(), "game");
-        File.Copy("/bin/sleep", executable);
-        Process.Start("chmod", "+x \"" + executable + "\"")!.WaitForExit();
+        var executable = Programs.Game("game");
         using var game = Process.Start(executable, "30")!;
         try
         {

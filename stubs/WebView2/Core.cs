@@ -297,7 +297,9 @@ public sealed class CoreWebView2
         switch (method)
         {
             case "Network.requestWillBeSent":
-                gestures[data.GetProperty("requestId").GetString()!] = data.TryGetProperty("hasUserGesture", out var gesture) && gesture.GetBoolean();
+                // Kept for document requests only, until their NavigationStarting reads it.
+                if (data.TryGetProperty("type", out var type) && type.GetString() == "Document")
+                    gestures[data.GetProperty("requestId").GetString()!] = data.TryGetProperty("hasUserGesture", out var gesture) && gesture.GetBoolean();
                 break;
             case "Page.windowOpen":
                 var request = new CoreWebView2NewWindowRequestedEventArgs(data.GetProperty("url").GetString()!, data.GetProperty("userGesture").GetBoolean());
@@ -341,7 +343,7 @@ public sealed class CoreWebView2
                 // A redirect keeps the navigation's id; API navigations count as user initiated.
                 var id = request.RedirectChain.Length == 0 ? ++lastNavigation : lastNavigation;
                 for (int i = 0; i < 20 && !gestures.ContainsKey(request.Id); i++) await Task.Delay(5);
-                var starting = new CoreWebView2NavigationStartingEventArgs(request.Url, id, hostNavigation || gestures.TryGetValue(request.Id, out var gesture) && gesture);
+                var starting = new CoreWebView2NavigationStartingEventArgs(request.Url, id, hostNavigation || gestures.TryRemove(request.Id, out var gesture) && gesture);
                 hostNavigation = false;
                 await OnUi(() => NavigationStarting?.Invoke(this, starting));
                 if (starting.Cancel)
