@@ -98,7 +98,7 @@ internal sealed class ActivityWindow : Form
         connect.Text = Localizer.Translate(approved ? "Disconnect" : "Connect");
         pause.Text = Localizer.Translate(settings.Enabled ? "Pause" : "Resume"); pause.Enabled = settings.Token is not null;
     }
-    void RefreshGames() { games.DataSource = null; games.DataSource = settings.CustomGames.ToList(); }
+    void RefreshGames() { games.DataSource = null; games.DataSource = settings.CustomGames.ToList(); games.DisplayMember = nameof(Game.Name); }
     static void Open(string url) { try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { } }
     async Task Pair()
     {

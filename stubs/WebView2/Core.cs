@@ -349,7 +349,7 @@ public sealed class CoreWebView2
                 if (starting.Cancel)
                 {
                     lock (cancelled) cancelled.Add(request.Id);
-                    await request.AbortAsync();
+                    await request.AbortAsync(RequestAbortErrorCode.Aborted);
                     await OnUi(() => NavigationCompleted?.Invoke(this, new(id, false, 0, CoreWebView2WebErrorStatus.OperationCanceled)));
                     return;
                 }
