@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace Onyx.Tests;
 
@@ -62,6 +63,56 @@ internal static class Programs
         var output = tool.StandardOutput.ReadToEnd();
         tool.WaitForExit();
         return output.Trim();
+    }
+
+    public static string X(params string[] args) => Tool("xdotool", args);
+
+    public static Dictionary<string, int> Geometry(string window)
+        => X("getwindowgeometry", "--shell", window).Split('\n').Select(l => l.Split('=')).ToDictionary(p => p[0], p => int.Parse(p[1]));
+
+    /// <summary>The centre of the one icon in the panel's tray, once it shows.</summary>
+    public static (int X, int Y) TrayIcon()
+    {
+        var tray = Match.Empty;
+        // The panel's tray holds the icon as its one child window: "WxH+x+y  +X+Y" on screen.
+        Service.WaitFor(() => (tray = Regex.Match(Tool("xwininfo", "-root", "-tree"), "\"tint2\"[^\\n]*\\n\\s+\\d+ child(?:ren)?:\\n[^\\n]*?(\\d+)x(\\d+)\\+-?\\d+\\+-?\\d+\\s+\\+(-?\\d+)\\+(-?\\d+)")).Success, 60, "tray icon");
+        var half = int.Parse(tray.Groups[1].Value) / 2;
+        return (int.Parse(tray.Groups[3].Value) + half, int.Parse(tray.Groups[4].Value) + half);
+    }
+
+    /// <summary>Opens the tray icon's menu and clicks an item, counted from the top, or the last one for -1.</summary>
+    public static void TrayMenu(int item)
+    {
+        var icon = TrayIcon();
+        string[] Nameless() => X("search", "--onlyvisible", "--maxdepth", "1", "--name", "\"^$\"").Split('\n');
+        var before = Nameless();
+        X("mousemove", icon.X.ToString(), icon.Y.ToString(), "click", "3");
+        // The menu is the one new nameless window on top. A hidden window takes no keys, so the
+        // item is clicked: Mono's menu rows are 22 px high, inside a 2 px margin.
+        var menu = "";
+        Service.WaitFor(() => (menu = Nameless().Except(before).FirstOrDefault() ?? "").Length > 0, 15, "tray menu");
+        Thread.Sleep(500);
+        var geometry = Geometry(menu);
+        var y = item < 0 ? geometry["Y"] + geometry["HEIGHT"] - 13 : geometry["Y"] + 13 + 22 * item;
+        X("mousemove", (geometry["X"] + geometry["WIDTH"] / 2).ToString(), y.ToString(), "click", "1");
+    }
+
+    /// <summary>Presses a key (Return for OK) in the next message box, one other than the box answered before.</summary>
+    public static string AnswerMessageBox(string key = "Return", string previous = "")
+    {
+        var box = "";
+        Service.WaitFor(() => (box = X("search", "--onlyvisible", "--name", "\"^ONYX$\"")).Length > 0 && box != previous, 60, "message box");
+        Thread.Sleep(1000);
+        X("key", key);
+        return box;
+    }
+
+    public static void End(Process program, string data)
+    {
+        if (!program.HasExited) program.Kill();
+        program.Dispose();
+        // The browser the WebView2 stand-in started keeps its profile under the data folder.
+        Process.Start("pkill", "-f \"" + data + "\"")!.WaitForExit();
     }
 
     /// <summary>A runnable program of the test's own, a copy of sleep under a game's name.</summary>

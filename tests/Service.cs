@@ -10,11 +10,17 @@ namespace Onyx.Tests;
 /// <summary>The ONYX service stand-in, started for one test on free loopback ports.</summary>
 internal sealed class Service : IDisposable
 {
-    private readonly Process process;
+    private Process? process;
     private readonly HttpClient client = new();
     public readonly int HttpsPort = FreePort(), HttpPort = FreePort();
 
-    public Service()
+    /// <summary>Starts it at once, or later with Start for a program that starts before it.</summary>
+    public Service(bool start = true)
+    {
+        if (start) Start();
+    }
+
+    public void Start()
     {
         var dll = Path.Combine(Programs.Root, "stubs", "onyx-service", "bin", Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(Programs.Desktop))!), "net10.0", "onyx-service.dll");
         var start = new ProcessStartInfo("dotnet", "\"" + dll + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
@@ -66,7 +72,7 @@ internal sealed class Service : IDisposable
     public void Dispose()
     {
         client.Dispose();
-        process.Kill();
-        process.Dispose();
+        process?.Kill();
+        process?.Dispose();
     }
 }

@@ -20,34 +20,13 @@ public class UpdateTests
         return Process.Start(start)!;
     }
 
-    /// <summary>Opens the tray icon's menu and picks "Check for updates", the fourth item.</summary>
+    /// <summary>Picks "Check for updates", the fourth item of the tray icon's menu.</summary>
     private static void CheckForUpdates()
     {
-        string[] icon = [];
-        Service.WaitFor(() =>
-        {
-            var tree = Programs.Tool("xwininfo", "-root", "-tree");
-            // The panel's tray holds the icon as its one child window: "WxH+x+y  +X+Y" on screen.
-            var tray = Regex.Match(tree, "\"tint2\"[^\\n]*\\n\\s+\\d+ child(?:ren)?:\\n[^\\n]*?(\\d+)x(\\d+)\\+-?\\d+\\+-?\\d+\\s+\\+(-?\\d+)\\+(-?\\d+)");
-            icon = tray.Success ? [tray.Groups[3].Value, tray.Groups[4].Value, tray.Groups[1].Value] : [];
-            return tray.Success;
-        }, 60, "tray icon");
+        Programs.TrayIcon();
         // The window is still starting its browser when the icon shows.
         Thread.Sleep(5000);
-        var size = int.Parse(icon[2]) / 2;
-        Programs.Tool("xdotool", "mousemove", (int.Parse(icon[0]) + size).ToString(), (int.Parse(icon[1]) + size).ToString(), "click", "3");
-        Thread.Sleep(2000);
-        Programs.Tool("xdotool", "key", "Down", "Down", "Down", "Down", "Return");
-    }
-
-    /// <summary>Presses Enter (OK) in the next message box, one other than the box answered before.</summary>
-    private static string AnswerMessageBox(string previous = "")
-    {
-        var box = "";
-        Service.WaitFor(() => (box = Programs.Tool("xdotool", "search", "--name", "\"^ONYX$\"")).Length > 0 && box != previous, 60, "message box");
-        Thread.Sleep(1000);
-        Programs.Tool("xdotool", "key", "Return");
-        return box;
+        Programs.TrayMenu(3);
     }
 
     [Fact]
@@ -65,19 +44,19 @@ public class UpdateTests
         {
             CheckForUpdates();
             Service.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("No updates, remote version (1.0.0) is not newer"), 60, "no updates found");
-            AnswerMessageBox();
+            Programs.AnswerMessageBox();
             Thread.Sleep(1000);
             Assert.False(first.HasExited);
         }
-        finally { first.Kill(); first.Dispose(); }
+        finally { Programs.End(first, data); }
 
         var second = Start(install, newer, data);
         try
         {
             CheckForUpdates();
-            var download = AnswerMessageBox(); // Download desktop update?
+            var download = Programs.AnswerMessageBox(); // Download desktop update?
             Service.WaitFor(() => File.ReadAllText(log).Contains("Full release download complete"), 60, "downloaded");
-            AnswerMessageBox(download); // Restart ONYX to install the update?
+            Programs.AnswerMessageBox(previous: download); // Restart ONYX to install the update?
             Assert.True(second.WaitForExit(60000));
             Service.WaitFor(() => File.ReadAllText(log).Contains("Initialized WindowsVelopackLocator for ONYX v1.0.1"), 60, "restarted on 1.0.1");
             Assert.Equal("1.0.1", Version(install));
