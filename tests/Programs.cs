@@ -67,8 +67,10 @@ internal static class Programs
 
     public static string X(params string[] args) => Tool("xdotool", args);
 
+    /// <summary>A window's place on screen and size (xdotool counts the offset of a window in a frame twice).</summary>
     public static Dictionary<string, int> Geometry(string window)
-        => X("getwindowgeometry", "--shell", window).Split('\n').Select(l => l.Split('=')).ToDictionary(p => p[0], p => int.Parse(p[1]));
+        => Regex.Matches(Tool("xwininfo", "-id", window), "(Absolute upper-left X|Absolute upper-left Y|Width|Height):\\s+(-?\\d+)").Cast<Match>()
+            .ToDictionary(m => m.Groups[1].Value.Replace("Absolute upper-left ", "").ToUpperInvariant(), m => int.Parse(m.Groups[2].Value));
 
     /// <summary>The centre of the one icon in the panel's tray, once it shows.</summary>
     public static (int X, int Y) TrayIcon()

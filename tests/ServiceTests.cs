@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO.Pipes;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Activity::Onyx.Activity;
 using Xunit;
 
@@ -103,11 +102,10 @@ public class ServiceTests
             var retry = "";
             Service.WaitFor(() => (retry = X("search", "--onlyvisible", "--name", "\"^Try again$\"")).Length > 0, 90, "fallback panel");
             var window = Programs.Geometry(DesktopWindow());
-            var button = Programs.Tool("xwininfo", "-id", retry);
-            int Field(string name) => int.Parse(Regex.Match(button, name + ":\\s+(-?\\d+)").Groups[1].Value);
+            var button = Programs.Geometry(retry);
             // "Try again" in its accent colour, its right edge 6 px left of the window's centre.
-            Assert.Equal(window["X"] + window["WIDTH"] / 2 - 6, Field("Absolute upper-left X") + Field("Width"));
-            Assert.Equal(Color.FromArgb(16, 185, 129).ToArgb(), Pixel(Field("Absolute upper-left X") + 4, Field("Absolute upper-left Y") + 4));
+            Assert.Equal(window["X"] + window["WIDTH"] / 2 - 6, button["X"] + button["WIDTH"]);
+            Assert.Equal(Color.FromArgb(16, 185, 129).ToArgb(), Pixel(button["X"] + 4, button["Y"] + 4));
 
             service.Start();
             X("mousemove", "--window", retry, "20", "20", "click", "1");
