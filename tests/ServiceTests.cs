@@ -34,6 +34,20 @@ public class ServiceTests
 
     private static bool Viewable(string window) => Programs.Tool("xwininfo", "-id", window).Contains("IsViewable");
 
+    /// <summary>Starts ONYX Desktop on the service and waits until its window shows the app page.</summary>
+    private static Process StartDesktop(Service service, string data, out string window)
+    {
+        var desktop = Programs.Start(Programs.Desktop, service.DesktopEnvironment(data));
+        try
+        {
+            Service.WaitFor(() => Served(service).Contains("/app/"), 90, "app loaded");
+            window = DesktopWindow();
+        }
+        catch (TimeoutException) { Programs.End(desktop, data); throw; }
+        Thread.Sleep(3000);
+        return desktop;
+    }
+
     [Fact]
     public void DesktopShowsTheAppWithItsCaptionAndLoadsDeepAndForwardedLinks()
     {
@@ -64,12 +78,9 @@ public class ServiceTests
     {
         using var service = new Service();
         var data = Programs.TempFolder();
-        var desktop = Programs.Start(Programs.Desktop, service.DesktopEnvironment(data));
+        var desktop = StartDesktop(service, data, out var window);
         try
         {
-            Service.WaitFor(() => Served(service).Contains("/app/"), 90, "app loaded");
-            var window = DesktopWindow();
-            Thread.Sleep(3000);
             // The page's links and buttons, below the 28 px caption (stubs/onyx-service/app.html).
             // The outside link and the payment page go to the system browser; the app page stays.
             X("mousemove", "--window", window, "60", "232", "click", "1");
@@ -120,12 +131,9 @@ public class ServiceTests
     {
         using var service = new Service();
         var data = Programs.TempFolder();
-        var desktop = Programs.Start(Programs.Desktop, service.DesktopEnvironment(data));
+        var desktop = StartDesktop(service, data, out var window);
         try
         {
-            Service.WaitFor(() => Served(service).Contains("/app/"), 90, "app loaded");
-            var window = DesktopWindow();
-            Thread.Sleep(3000);
             // The page's "Notify me"; Mono's balloon is a window named after the body.
             X("mousemove", "--window", window, "60", "343", "click", "1");
             Service.WaitFor(() => X("search", "--onlyvisible", "--name", "\"^A message from the web app.$\"").Length > 0, 30, "tray balloon");
@@ -140,12 +148,9 @@ public class ServiceTests
     {
         using var service = new Service();
         var data = Programs.TempFolder();
-        var desktop = Programs.Start(Programs.Desktop, service.DesktopEnvironment(data));
+        var desktop = StartDesktop(service, data, out var window);
         try
         {
-            Service.WaitFor(() => Served(service).Contains("/app/"), 90, "app loaded");
-            var window = DesktopWindow();
-            Thread.Sleep(3000);
             // The caption's close button, the last of its 42 px buttons, only hides the window.
             X("mousemove", "--window", window, (Programs.Geometry(window)["WIDTH"] - 21).ToString(), "14", "click", "1");
             Service.WaitFor(() => !Viewable(window), 15, "hidden to the tray");
