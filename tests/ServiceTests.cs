@@ -256,8 +256,7 @@ public class ServiceTests
     {
         using var service = new Service();
         new SecureSettings().Save();
-        var executable = Path.Combine(Programs.TempFolder(), "quest.exe");
-        File.Copy("/bin/sleep", executable);
+        var executable = Programs.Game("quest.exe");
         var activity = StartActivity(service, out var window);
         try
         {
