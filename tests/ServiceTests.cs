@@ -280,10 +280,12 @@ public class ServiceTests
             AddGame("Quest");
             var game = Assert.Single(SecureSettings.Load().CustomGames);
             Assert.Equal(("Quest", executable), (game.Name, game.Executable));
-            // The list shows the game by its name: the right half of its row holds no text.
+            // The list shows the game by its name: over the right half of its first row, wherever the
+            // fonts put the list's top, only the form's and the list's backgrounds show.
             var geometry = Programs.Geometry(window);
-            using (var row = Capture(geometry["X"] + 240, geometry["Y"] + 206, 200, 12))
-                Assert.Single(Enumerable.Range(0, row.Width * row.Height).Select(i => row.GetPixel(i % row.Width, i / row.Width).ToArgb()).Distinct());
+            using (var row = Capture(geometry["X"] + 240, geometry["Y"] + 200, 200, 24))
+                Assert.Empty(Enumerable.Range(0, row.Width * row.Height).Select(i => row.GetPixel(i % row.Width, i / row.Width).ToArgb())
+                    .Except([Color.FromArgb(14, 20, 23).ToArgb(), Color.FromArgb(22, 31, 36).ToArgb()]));
 
             X("mousemove", "--window", window, "100", "212", "click", "1");
             X("mousemove", "--window", window, "68", "353", "click", "1");
