@@ -281,8 +281,9 @@ sealed class DesktopWindow : WindowChrome
                     e.Handled = true; notification?.ReportClosed(); notification = e.Notification;
                     // The title is capped at 63 characters and the body at 255. Short keeps
                     // count-1 characters plus an ellipsis, so a 300-character body becomes 254
-                    // characters plus "…".
-                    tray.ShowBalloonTip(5000, Short(notification.Title, 63), Short(notification.Body, 255), ToolTipIcon.None);
+                    // characters plus "…". The balloon text may not be empty, so an empty body
+                    // shows as one space under the title.
+                    tray.ShowBalloonTip(5000, Short(notification.Title, 63), Short(notification.Body is { Length: > 0 } body ? body : " ", 255), ToolTipIcon.None);
                     notification.ReportShown();
                 };
                 core.ProcessFailed += (_, e) =>
@@ -444,7 +445,7 @@ sealed class DesktopWindow : WindowChrome
         if(!navigation.Ready) ShowStatus(null);
         // The retry timer is linked to the window lifetime, so closing the window or starting a
         // new navigation cancels it.
-        retryDelay?.Cancel(); retryDelay=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);var token=retryDelay.Token;
+        retryDelay?.Cancel(); retryDelay?.Dispose(); retryDelay=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);var token=retryDelay.Token;
         // Retrying happens only if no other navigation has become current. An off-service current
         // source falls back to the app start address.
         try{await Task.Delay(delay,token); if(!token.IsCancellationRequested&&initialized&&id==navigation.Current){string current=browser.CoreWebView2.Source;Navigate(DesktopPolicy.IsOnyx(current)?current:DesktopPolicy.Home);}}

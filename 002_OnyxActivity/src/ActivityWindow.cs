@@ -83,8 +83,9 @@ internal sealed class ActivityWindow : Form
         menu.Items.Add(Localizer.Translate("Open ONYX"), null, (_, _) => Open(DesktopPolicy.TrustedOrigin + "/"));
         menu.Items.Add(Localizer.Translate("Game activity"), null, (_, _) => { Show(); WindowState = FormWindowState.Normal; Activate(); });
         // An empty activity is published before exiting so the status does not remain on the
-        // service after the app closes.
-        menu.Items.Add(Localizer.Translate("Close"), null, async (_, _) => { exiting = true; timer.Stop(); await Send(null); tray.Visible = false; Close(); });
+        // service after the app closes; a tick still publishing finishes first, so its game cannot
+        // arrive after the empty one.
+        menu.Items.Add(Localizer.Translate("Close"), null, async (_, _) => { exiting = true; timer.Stop(); while (busy) await Task.Delay(50); await Send(null); tray.Visible = false; Close(); });
         tray.ContextMenuStrip = menu; tray.DoubleClick += (_, _) => { Show(); Activate(); };
         // The window close button only hides to the tray; only the menu's Close or a non-user
         // close reason, such as shutdown, really exits.
@@ -223,7 +224,9 @@ internal sealed class ActivityWindow : Form
     {
         using var dialog = new OpenFileDialog { Filter = "*.exe|*.exe", CheckFileExists = true };
         if (dialog.ShowDialog() != DialogResult.OK) return;
-        var value = FileVersionInfo.GetVersionInfo(dialog.FileName).FileDescription ?? Path.GetFileNameWithoutExtension(dialog.FileName);
+        // A version resource without a description gives an empty or blank one, not null.
+        var description = FileVersionInfo.GetVersionInfo(dialog.FileName).FileDescription;
+        var value = string.IsNullOrWhiteSpace(description) ? Path.GetFileNameWithoutExtension(dialog.FileName) : description;
         // The name is cut to 128 characters to match the text box MaxLength.
         if (value.Length > 128) value = value[..128];
         using var prompt = new Form { Text = Localizer.Translate("Add game"), ClientSize = new(390, 145), StartPosition = FormStartPosition.CenterParent, BackColor = BackColor, ForeColor = ForeColor, Font = Font, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false };
