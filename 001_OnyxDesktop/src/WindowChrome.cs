@@ -323,8 +323,8 @@ internal class WindowChrome : Form
     {
         // 0xF120 is SC_RESTORE in WM_SYSCOMMAND; its low four bits are masked off as the system
         // uses them.
-        var borderless = m.Msg == 0x0112 && (m.WParam.ToInt64() & 0xFFF0) == 0xF120;
-        var activatingNormalWindow = m.Msg == 0x0006 && (m.WParam.ToInt64() & 0xFFFF) != 0;
+        var restoring = m.Msg == 0x0112 && (m.WParam.ToInt64() & 0xFFF0) == 0xF120;
+        var activating = m.Msg == 0x0006 && (m.WParam.ToInt64() & 0xFFFF) != 0;
         // Answers WM_NCCALCSIZE with zero when wParam is non-zero, so the client area covers the
         // whole window and no frame shows.
         if (m.Msg == 0x0083 && m.WParam != nint.Zero)
@@ -368,7 +368,7 @@ internal class WindowChrome : Form
         if (m.Msg == 0x02E0) OnDpiChanged();
         // After a restore command or an activation, checks placement once the message is handled,
         // in case the window came back off screen.
-        if ((borderless || activatingNormalWindow && ActivateModeChange) && IsHandleCreated && !repairing && !changingMode)
+        if ((restoring || activating && ActivateModeChange) && IsHandleCreated && !repairing && !changingMode)
         {
             BeginInvoke(new Action(() =>
             {
