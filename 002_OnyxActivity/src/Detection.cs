@@ -74,16 +74,16 @@ public static class Detection
             var root = doc.RootElement;
             var id = root.GetProperty("AppName").GetString() ?? "";
             var name = root.GetProperty("DisplayName").GetString() ?? "";
-            var root2 = root.GetProperty("InstallLocation").GetString() ?? "";
+            var location = root.GetProperty("InstallLocation").GetString() ?? "";
             var executable = root.TryGetProperty("LaunchExecutable", out var e) ? e.GetString() : null;
             // Entries without a local executable, with a URL launch target, or flagged as
             // non-application or non-executable are not playable games.
             if (string.IsNullOrWhiteSpace(executable) || executable.Contains("://") || root.TryGetProperty("IsApplication", out var app) && app.ValueKind == JsonValueKind.False || root.TryGetProperty("IsExecutable", out var executableFlag) && executableFlag.ValueKind == JsonValueKind.False) {
                 return null;
             }
-            return name.Length is > 128 or 0 || !Regex.IsMatch(id, "^[a-zA-Z0-9_.:-]{1,120}$") || !Path.IsPathRooted(root2)
+            return name.Length is > 128 or 0 || !Regex.IsMatch(id, "^[a-zA-Z0-9_.:-]{1,120}$") || !Path.IsPathRooted(location)
                 ? null
-                : new($"epic:{id}", name, Path.GetFullPath(root2), null, false);
+                : new($"epic:{id}", name, Path.GetFullPath(location), null, false);
         } catch { return null; }
     }
     /// <summary>
