@@ -41,10 +41,10 @@ internal static class Program
             return;
         }
 
-        if (args is ["--production-style-test", var profileRoot])
+        if (args is ["--production-style-test", var fixtureDirectory])
         {
             ApplicationConfiguration.Initialize();
-            Application.Run(new DesktopWindow(DesktopPolicy.Home, synthetic: true, fixtureDirectory: Path.GetFullPath(profileRoot)));
+            Application.Run(new DesktopWindow(DesktopPolicy.Home, synthetic: true, fixtureDirectory: Path.GetFullPath(fixtureDirectory)));
             return;
         }
 
