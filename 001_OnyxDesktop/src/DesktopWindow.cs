@@ -369,16 +369,16 @@ sealed class DesktopWindow : WindowChrome
                     hidden=await browser.CoreWebView2.ExecuteScriptAsync("(()=>{const card=document.querySelector('.auth-card'),screen=document.querySelector('.auth-screen');return !!card&&!!screen&&getComputedStyle(screen).display==='flex'&&card.getBoundingClientRect().width<=460&&card.getBoundingClientRect().width>=400})()")=="true";
                 }
                 if(!hidden||syntheticStyles<2)throw new InvalidOperationException("production CSS recovery/layout");
-                if(Environment.GetEnvironmentVariable("ONYX_SHELL_CHECK_OUTPUT") is string exact)
-                    using(var stream=File.Create(Path.ChangeExtension(exact,".webview.png")))
+                if(Environment.GetEnvironmentVariable("ONYX_SHELL_CHECK_OUTPUT") is string webviewOutput)
+                    using(var stream=File.Create(Path.ChangeExtension(webviewOutput,".webview.png")))
                         await browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,stream);
             }
             // Two controlled synthetic documents confirm that bounded navigation
             // recovery requests a third exact address; no timing-sensitive router.
             if (syntheticDocuments!=3) throw new InvalidOperationException("bounded navigation recovery");
             if (fallback.Visible||browser.Height!=ClientSize.Height-ChromeHeight||browser.Parent?.Top!=ChromeHeight||!NativeFonts.Inter.Name.StartsWith("Inter")) throw new InvalidOperationException($"caption layout: fallback={fallback.Visible}, browser={browser.Bounds}, content={browser.Parent?.Bounds}, client={ClientSize}");
-            string? exactCapture=Environment.GetEnvironmentVariable("ONYX_SHELL_CHECK_OUTPUT");
-            if(!CheckFrame(exactCapture==null?null:Path.ChangeExtension(exactCapture,".frame.png"))) throw new InvalidOperationException("native caption/frame paint");
+            string? frameOutput=Environment.GetEnvironmentVariable("ONYX_SHELL_CHECK_OUTPUT");
+            if(!CheckFrame(frameOutput==null?null:Path.ChangeExtension(frameOutput,".frame.png"))) throw new InvalidOperationException("native caption/frame paint");
             var area = Screen.FromHandle(Handle).WorkingArea;
             Bounds = new(area.X + 20, area.Y + 20, Math.Min(1000, area.Width - 40), Math.Min(700, area.Height - 40));
             var normalBounds = Bounds;
