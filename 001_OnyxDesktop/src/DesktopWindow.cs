@@ -510,7 +510,7 @@ sealed class DesktopWindow : WindowChrome
             {
                 // A single instance, limited to the current user, receives one line per connection
                 // from another launch.
-                var pipe = new NamedPipeServerStream("ONYX.Desktop.v1", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                var pipe = new NamedPipeServerStream(Program.PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
                 try {
                 await pipe.WaitForConnectionAsync(lifetime.Token);
                 using var request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
