@@ -105,15 +105,15 @@ internal static class PolicyChecks
             "https://evil.invalid/"
         }) Check(!DesktopPolicy.IsPayment(invalid));
 
-        var navigationState = ChromeMessage.Read("https://messenger.example/app/", "https://messenger.example/app/",
+        var appearance = ChromeMessage.Read("https://messenger.example/app/", "https://messenger.example/app/",
             "{\"type\":\"onyx:chrome\",\"background\":\"#0f1417\",\"foreground\":\"#e9eef1\",\"title\":\"Friends\"}"
                 .Replace("\"title\"", "\"canBack\":true,\"canForward\":true,\"title\""));
-        Check(navigationState is not null && navigationState.CanBack && navigationState.CanForward);
+        Check(appearance is not null && appearance.CanBack && appearance.CanForward);
         // A quoted "true" is not a JSON boolean, so CanBack stays false.
-        navigationState = ChromeMessage.Read("https://messenger.example/app/", "https://messenger.example/app/",
+        appearance = ChromeMessage.Read("https://messenger.example/app/", "https://messenger.example/app/",
             "{\"type\":\"onyx:chrome\",\"background\":\"#0f1417\",\"foreground\":\"#e9eef1\",\"title\":\"Friends\"}"
                 .Replace("\"title\"", "\"canBack\":\"true\",\"title\""));
-        Check(navigationState is not null && !navigationState.CanBack);
+        Check(appearance is not null && !appearance.CanBack);
 
         // The second work area lies left of the primary one, at negative x.
         Rectangle[] areas = [new(0, 0, 1920, 1040), new(-1920, 0, 1920, 1040)];
