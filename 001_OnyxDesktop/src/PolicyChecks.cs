@@ -60,7 +60,7 @@ internal static class PolicyChecks
         Check(navigation.Ready);
         navigation.Start(2);
         // After Start(2), a completion for id 1 is stale and ignored.
-        Check(navigation.Complete(1, false, false) == false);
+        Check(!navigation.Complete(1, false, false));
         // A cancellation is neither a failure nor a success, and Ready stays set from the earlier
         // load.
         Check(!navigation.Complete(2, false, true));
