@@ -128,9 +128,7 @@ internal sealed class ActivityWindow : Form
         // publish reuses the prepared image instead of reading it again.
         if (detected is not null && detected.Game.Key != artworkPreparedKey)
         {
-            var game = detected;
-            var result = await Task.Run(() => GameArtwork.Read(game));
-            preparedArtwork = result; artworkPreparedKey = detected.Game.Key;
+            preparedArtwork = await Task.Run(() => GameArtwork.Read(detected)); artworkPreparedKey = detected.Game.Key;
         }
         // Artwork is prepared before this check, so pausing still lets the image be read, but a
         // paused or remotely disabled state always publishes an empty activity.
@@ -204,14 +202,14 @@ internal sealed class ActivityWindow : Form
                 // The installed-games catalog is rebuilt at most every two minutes; catalogAt
                 // starts at its default value, so the first tick always builds it.
                 if (DateTime.UtcNow - catalogAt > TimeSpan.FromMinutes(2))
-                { var fresh = await Task.Run(WindowsGames.Catalog); catalog = fresh; catalogAt = DateTime.UtcNow; }
+                { catalog = await Task.Run(WindowsGames.Catalog); catalogAt = DateTime.UtcNow; }
                 var detected = await Task.Run(() => Detection.Find(WindowsGames.Processes(),
                     settings.CustomGames.Select(g => g with { Preferred = true })
                         .Concat(catalog), WindowsGames.Foreground, current?.Pid));
                 current = detected;
                 var accepted = await Send(detected);
                 status.Text = !accepted ? Localizer.Translate("Connection interrupted") : !remoteEnabled ? Localizer.Translate("Activity paused") : detected?.Game.Name ?? Localizer.Translate("No game detected");
-                var text = ("ONYX · " + (detected?.Game.Name ?? Localizer.Translate("Game activity")));
+                var text = "ONYX · " + (detected?.Game.Name ?? Localizer.Translate("Game activity"));
                 // NotifyIcon.Text is limited to 63 characters, and longer text throws, so long
                 // game names are cut.
                 tray.Text = text[..Math.Min(63, text.Length)];
