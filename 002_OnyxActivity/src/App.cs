@@ -40,7 +40,7 @@ internal sealed class SecureSettings
       var ok = encrypt
         ? CryptProtectData(ref input, "ONYX Activity", nint.Zero, nint.Zero, nint.Zero, 1, out var output)
         : CryptUnprotectData(ref input, nint.Zero, nint.Zero, nint.Zero, nint.Zero, 1, out output);
-      if (!ok) throw new System.InvalidOperationException("Windows data protection failed");
+      if (!ok) throw new InvalidOperationException("Windows data protection failed");
       try
       {
         var bytes = new byte[output.Length];
@@ -159,7 +159,7 @@ internal static class WindowsGames
           catch { }
       }
       catch { }
-    var epicFolder = Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Epic", "EpicGamesLauncher", "Data", "Manifests"]);
+    var epicFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Epic", "EpicGamesLauncher", "Data", "Manifests");
     try
     {
       foreach (var file in Directory.EnumerateFiles(epicFolder, "*.item"))
@@ -182,7 +182,7 @@ internal static class WindowsGames
             // Entries from the system game list are kept only when the executable still exists;
             // the file description is used as the name, falling back to the file name.
             if (child?.GetValue("MatchedExeFullPath") is string found && File.Exists(found) && !Detection.IsHelper(found))
-              games.Add(Detection.Custom(found, System.Diagnostics.FileVersionInfo.GetVersionInfo(found).FileDescription ?? Path.GetFileNameWithoutExtension(found), false));
+              games.Add(Detection.Custom(found, FileVersionInfo.GetVersionInfo(found).FileDescription ?? Path.GetFileNameWithoutExtension(found), false));
           }
           catch { }
       // GOG keys are looked for in both hives and both registry views because 32-bit installers
