@@ -7,8 +7,8 @@ namespace Onyx.Tests;
 internal static class Programs
 {
     public static readonly string Root = FindRoot();
-    public static string Desktop => Path.Combine(Root, "001_OnyxDesktop", "bin", Configuration, "net48", "ONYX.exe");
-    public static string Activity => Path.Combine(Root, "001_OnyxDesktop", "bin", Configuration, "net48", "Activity", "ONYX-Activity.exe");
+    public static string Desktop => Path.Combine(Root, "OnyxDesktop", "bin", Configuration, "net48", "ONYX.exe");
+    public static string Activity => Path.Combine(Root, "OnyxDesktop", "bin", Configuration, "net48", "Activity", "ONYX-Activity.exe");
 #if DEBUG
     private const string Configuration = "Debug";
 #else

@@ -9,7 +9,7 @@ version=$1 feed=$(mkdir -p "$2" && cd "$2" && pwd)
 here=$(cd "$(dirname "$0")" && pwd) root=$(cd "$(dirname "$0")/../.." && pwd)
 work=$(mktemp -d)
 trap 'rm -rf "$work"' EXIT
-cp -r "$root/001_OnyxDesktop/bin/${CONFIGURATION:-Debug}/net48/." "$work/pack"
+cp -r "$root/OnyxDesktop/bin/${CONFIGURATION:-Debug}/net48/." "$work/pack"
 cp "$(readlink -f "$(command -v mono)")" "$work/pack/mono"
 (cd "$root" && dotnet tool restore >/dev/null)
 tool=${NUGET_PACKAGES:-$HOME/.nuget/packages}/vpk/1.2.161
