@@ -128,7 +128,8 @@ internal sealed class ActivityWindow : Form
         // publish reuses the prepared image instead of reading it again.
         if (detected is not null && detected.Game.Key != artworkPreparedKey)
         {
-            preparedArtwork = await Task.Run(() => GameArtwork.Read(detected)); artworkPreparedKey = detected.Game.Key;
+            var game = detected;
+            preparedArtwork = await Task.Run(() => GameArtwork.Read(game)); artworkPreparedKey = detected.Game.Key;
         }
         // Artwork is prepared before this check, so pausing still lets the image be read, but a
         // paused or remotely disabled state always publishes an empty activity.
