@@ -223,9 +223,7 @@ internal sealed class ActivityWindow : Form
     {
         using var dialog = new OpenFileDialog { Filter = "*.exe|*.exe", CheckFileExists = true };
         if (dialog.ShowDialog() != DialogResult.OK) return;
-        // A version resource without a description gives an empty or blank one, not null.
-        var description = FileVersionInfo.GetVersionInfo(dialog.FileName).FileDescription;
-        var value = string.IsNullOrWhiteSpace(description) ? Path.GetFileNameWithoutExtension(dialog.FileName) : description;
+        var value = WindowsGames.Name(dialog.FileName);
         // The name is cut to 128 characters to match the text box MaxLength.
         if (value.Length > 128) value = value[..128];
         using var prompt = new Form { Text = Localizer.Translate("Add game"), ClientSize = new(390, 145), StartPosition = FormStartPosition.CenterParent, BackColor = BackColor, ForeColor = ForeColor, Font = Font, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false };

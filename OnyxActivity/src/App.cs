@@ -128,6 +128,16 @@ internal static class WindowsGames
     return result;
   }
 
+  /// <summary>
+  /// The executable's file description as a game name, else its file name: a version resource
+  /// without a description gives an empty or blank one, not null.
+  /// </summary>
+  public static string Name(string path)
+  {
+    var description = FileVersionInfo.GetVersionInfo(path).FileDescription;
+    return string.IsNullOrWhiteSpace(description) ? Path.GetFileNameWithoutExtension(path) : description;
+  }
+
   public static List<Game> Catalog()
   {
     var games = new List<Game>();
@@ -182,7 +192,7 @@ internal static class WindowsGames
             // Entries from the system game list are kept only when the executable still exists;
             // the file description is used as the name, falling back to the file name.
             if (child?.GetValue("MatchedExeFullPath") is string found && File.Exists(found) && !Detection.IsHelper(found))
-              games.Add(Detection.Custom(found, FileVersionInfo.GetVersionInfo(found).FileDescription ?? Path.GetFileNameWithoutExtension(found), false));
+              games.Add(Detection.Custom(found, Name(found), false));
           }
           catch { }
       // GOG keys are looked for in both hives and both registry views because 32-bit installers
